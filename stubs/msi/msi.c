@@ -32,6 +32,13 @@ static Handle *get(int32_t h, int isRecord)
     return h > 0 && h < MAX_HANDLES && handles[h] && handles[h]->isRecord == isRecord ? handles[h] : NULL;
 }
 
+static Property *findProperty(Handle *session, const wchar *name)
+{
+    Property *p = session->properties;
+    while (p && !weq(p->name, name)) p = p->next;
+    return p;
+}
+
 uint32_t MsiOpenPackageEx(const wchar *packagePath, uint32_t options, int32_t *hSession)
 {
     *hSession = newHandle(calloc(1, sizeof(Handle)));
@@ -44,8 +51,7 @@ uint32_t MsiSetProperty(int32_t hInstall, const wchar *name, const wchar *value)
 {
     Handle *session = get(hInstall, 0);
     if (!session) return ERROR_INVALID_HANDLE;
-    Property *p = session->properties;
-    while (p && !weq(p->name, name)) p = p->next;
+    Property *p = findProperty(session, name);
     if (!p) {
         p = calloc(1, sizeof(Property));
         p->name = wdup(name);
@@ -61,8 +67,7 @@ uint32_t MsiGetProperty(int32_t hInstall, const wchar *name, wchar *buffer, uint
 {
     Handle *session = get(hInstall, 0);
     if (!session) return ERROR_INVALID_HANDLE;
-    Property *p = session->properties;
-    while (p && !weq(p->name, name)) p = p->next;
+    Property *p = findProperty(session, name);
     const wchar *value = p ? p->value : (const wchar[]){0};
     uint32_t length = wlen(value), room = *size;
     *size = length;
@@ -107,8 +112,8 @@ uint32_t MsiRecordSetInteger(int32_t hRecord, uint32_t field, int32_t value)
 
 uint32_t MsiCloseHandle(int32_t h)
 {
-    Handle *handle = get(h, 0) ? get(h, 0) : get(h, 1);
-    if (!handle) return ERROR_INVALID_HANDLE;
+    if (h <= 0 || h >= MAX_HANDLES || !handles[h]) return ERROR_INVALID_HANDLE;
+    Handle *handle = handles[h];
     for (unsigned i = 0; handle->isRecord && i <= handle->count; i++) free(handle->fields[i]);
     for (Property *p = handle->properties, *next; p; p = next) {
         next = p->next;
