@@ -12,13 +12,11 @@ namespace DFDSRevitFamiliesCA.Tests
     {
         // Named empty, so that GlobalRoot=empty, taken from its parent folder, would reach it.
         readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "empty");
-        readonly HttpListener server = new HttpListener();
-        readonly string url;
+        static readonly HttpListener server = new HttpListener();
+        static readonly string url = "http://127.0.0.1:" + new Random().Next(20000, 60000) + "/";
 
-        public CustomActionsTests()
+        static CustomActionsTests()
         {
-            int port = new Random().Next(20000, 60000);
-            url = "http://127.0.0.1:" + port + "/";
             server.Prefixes.Add(url);
             server.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -26,17 +24,15 @@ namespace DFDSRevitFamiliesCA.Tests
 
         public void Dispose()
         {
-            server.Close();
             if (Directory.Exists(root)) Directory.Delete(Path.GetDirectoryName(root), true);
         }
 
         // Answers Family.zip with a zip of Door/door.rfa, NotAZip.zip with plain text, anything else with 404.
-        void Serve()
+        static void Serve()
         {
             while (server.IsListening)
             {
-                HttpListenerContext context;
-                try { context = server.GetContext(); } catch (HttpListenerException) { return; }
+                HttpListenerContext context = server.GetContext();
                 byte[] body = new byte[0];
                 if (context.Request.Url.AbsolutePath == "/Family.zip")
                 {
