@@ -27,24 +27,26 @@ namespace DFDSRevitFamiliesCA.Tests
             if (Directory.Exists(root)) Directory.Delete(Path.GetDirectoryName(root), true);
         }
 
-        // Answers Family.zip with a zip of Door/door.rfa, NotAZip.zip with plain text, anything else with 404.
+        // Answers Family.zip with a zip of Door/door.rfa, Escape.zip with a zip of ../escaped.rfa,
+        // NotAZip.zip with plain text, anything else with 404.
         static void Serve()
         {
             while (server.IsListening)
             {
                 HttpListenerContext context = server.GetContext();
                 byte[] body = new byte[0];
-                if (context.Request.Url.AbsolutePath == "/Family.zip")
+                string path = context.Request.Url.AbsolutePath;
+                if (path == "/Family.zip" || path == "/Escape.zip")
                 {
                     using (var zip = new MemoryStream())
                     {
                         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
-                        using (var writer = new StreamWriter(archive.CreateEntry("Door/door.rfa").Open()))
+                        using (var writer = new StreamWriter(archive.CreateEntry(path == "/Family.zip" ? "Door/door.rfa" : "../escaped.rfa").Open()))
                             writer.Write("door");
                         body = zip.ToArray();
                     }
                 }
-                else if (context.Request.Url.AbsolutePath == "/NotAZip.zip")
+                else if (path == "/NotAZip.zip")
                     body = new byte[] { 1, 2, 3 };
                 else
                     context.Response.StatusCode = 404;
@@ -87,13 +89,15 @@ namespace DFDSRevitFamiliesCA.Tests
         }
 
         [Fact]
-        public void RemoveRevitFamily_WithGlobalRootEmpty_DeletesNothing()
+        public void RemoveRevitFamily_WithEmptyValueOrMissingFolder_DeletesNothing()
         {
             Directory.CreateDirectory(Article("Door"));
             File.WriteAllText(Article("Door", "door.rfa"), "door");
             Directory.SetCurrentDirectory(Path.GetDirectoryName(root));
 
             Assert.Equal(ActionResult.NotExecuted, Run(CustomActions.RemoveRevitFamily, "GlobalRoot=empty;revitFamily=Door"));
+            Assert.Equal(ActionResult.NotExecuted, Run(CustomActions.RemoveRevitFamily, "GlobalRoot=" + root + ";revitFamily="));
+            Assert.Equal(ActionResult.NotExecuted, Run(CustomActions.RemoveRevitFamily, "GlobalRoot=" + root + ";revitFamily=Window"));
             Assert.True(File.Exists(Article("Door", "door.rfa")));
         }
 
@@ -113,6 +117,8 @@ namespace DFDSRevitFamiliesCA.Tests
             Assert.Equal(ActionResult.Failure, Run(CustomActions.DownloadRevitFamilies, "FamilyLink=" + url + "Missing.zip;RevitVersion=2024;DFDSDIR=" + root));
             Assert.False(File.Exists(Article("Missing.zip")));
             Assert.Equal(ActionResult.Failure, Run(CustomActions.DownloadRevitFamilies, "FamilyLink=" + url + "NotAZip.zip;RevitVersion=2024;DFDSDIR=" + root));
+            Assert.Equal(ActionResult.Failure, Run(CustomActions.DownloadRevitFamilies, "FamilyLink=" + url + "Escape.zip;RevitVersion=2024;DFDSDIR=" + root));
+            Assert.False(File.Exists(Article("..", "escaped.rfa")));
         }
     }
 }

@@ -30,7 +30,7 @@ namespace DFDSRevitFamiliesCA
             string installFolder = session.CustomActionData["GlobalRoot"];
             string revitFamily = session.CustomActionData["revitFamily"];
             session.Log("Revit Family: " + revitFamily);
-            if (installFolder != "empty" && !string.IsNullOrWhiteSpace(installFolder))
+            if (installFolder != "empty" && !string.IsNullOrWhiteSpace(installFolder) && !string.IsNullOrWhiteSpace(revitFamily) && Directory.Exists(Path.Combine(installFolder, "CalletoCADforRevit", "Program", "_Neutral", "Article", revitFamily)))
             {
                 
                 DirectoryInfo diRevitFamily = new DirectoryInfo(Path.Combine(installFolder, "CalletoCADforRevit", "Program", "_Neutral", "Article", revitFamily));
@@ -252,9 +252,12 @@ namespace DFDSRevitFamiliesCA
                 archive.ExtractToDirectory(destinationDirectoryName);
                 return;
             }
+            string destinationFullPath = Path.GetFullPath(destinationDirectoryName + Path.DirectorySeparatorChar);
             foreach (ZipArchiveEntry file in archive.Entries)
             {
-                string completeFileName = Path.Combine(destinationDirectoryName, file.FullName);
+                string completeFileName = Path.GetFullPath(Path.Combine(destinationDirectoryName, file.FullName));
+                if (!completeFileName.StartsWith(destinationFullPath, StringComparison.Ordinal))
+                    throw new IOException("Zip entry " + file.FullName + " is outside of " + destinationFullPath);
                 string directory = Path.GetDirectoryName(completeFileName);
 
                 if (!Directory.Exists(directory))
